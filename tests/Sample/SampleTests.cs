@@ -1,0 +1,25 @@
+using NUnit.Framework;
+
+namespace Sample;
+
+public class SampleTests
+{
+    [Test]
+    public void Passes() => Assert.That(1 + 1, Is.EqualTo(2));
+
+    [Test]
+    public void Fails() => Assert.Fail("expected failure");
+
+    [Test, Ignore("ignored on purpose")]
+    public void Ignored()
+    {
+    }
+
+    // Runs only when a request selects it, long enough to be canceled.
+    [Test, Category("Slow")]
+    public void Waits()
+    {
+        TestContext.Progress.WriteLine("waiting");
+        Thread.Sleep(TimeSpan.FromMinutes(2));
+    }
+}
