@@ -69,11 +69,11 @@ public class HelperTests
     [Fact]
     public void Cancel_OnSigint_CompletesCanceled_WithExitCode2()
     {
-        using var helper = Start(JsonSerializer.Serialize(new
+        using var helper = Start(new
         {
             command = "run", runnerPath = Runner, assemblies = new[] { Sample },
             filter = "Name=Waits", runSettings = DesignModeOff
-        }), false);
+        });
         string? line;
         while ((line = helper.StandardOutput.ReadLine()) != null && !line.Contains("\"message\":\"waiting\""))
         {
@@ -117,8 +117,8 @@ public class HelperTests
     private static Dictionary<string, JsonNode> Results(List<JsonNode> events) =>
         events.Where(e => Type(e) == "result").ToDictionary(e => (string)e["test"]!["displayName"]!);
 
-    /// <summary>Starts the helper and writes the request line, or nothing for a null request.</summary>
-    private static Process Start(string? requestLine, bool trace)
+    /// <summary>Starts the helper and writes the request as one line, or nothing for a null request.</summary>
+    private static Process Start(object? request, bool trace = false)
     {
         // env restores SIGINT's default action, which a runner started in the background may have set to ignored.
         var startInfo = new ProcessStartInfo("env", ["--default-signal=INT", "dotnet", Path.Combine(AppContext.BaseDirectory, "VstestHelper.dll")])
@@ -129,9 +129,9 @@ public class HelperTests
         };
         startInfo.Environment["VSC_DOTNET_TESTS_HELPER_TRACE"] = trace ? "1" : null;
         var helper = Process.Start(startInfo)!;
-        if (requestLine != null)
+        if (request != null)
         {
-            helper.StandardInput.WriteLine(requestLine);
+            helper.StandardInput.WriteLine(JsonSerializer.Serialize(request));
         }
 
         helper.StandardInput.Close();
@@ -141,7 +141,7 @@ public class HelperTests
     /// <summary>Runs one request; every line on standard output must parse as JSON.</summary>
     private static (List<JsonNode> Events, string Error, int ExitCode) Run(object? request, bool trace = false)
     {
-        using var helper = Start(request == null ? null : JsonSerializer.Serialize(request), trace);
+        using var helper = Start(request, trace);
         var error = helper.StandardError.ReadToEndAsync();
         var events = helper.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(line => JsonNode.Parse(line)!).ToList();
