@@ -324,13 +324,10 @@ internal static class Program
 
             foreach (var result in results)
             {
-                // Only the first result per test case id is written, so a case that reports
-                // several results (for example data-driven rows sharing one id) appears once, and
-                // later results for that id are dropped.
-                if (!_reportedResults.Add(result.TestCase.Id))
-                {
-                    continue;
-                }
+                // Every result is written, so a case that reports several results (for example
+                // data-driven rows sharing one id) appears once per result; the set only counts
+                // the distinct ids for the total.
+                _reportedResults.Add(result.TestCase.Id);
 
                 _writer.Write(new TestResultEvent(
                     "result",

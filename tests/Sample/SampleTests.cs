@@ -10,6 +10,10 @@ public class SampleTests
     [Test]
     public void Fails() => Assert.Fail("expected failure");
 
+    // Data-driven rows under one name, so they share one test case id: the second row fails.
+    [TestCase(1, TestName = "Rows"), TestCase(2, TestName = "Rows")]
+    public void Row(int value) => Assert.That(value, Is.EqualTo(1));
+
     [Test, Ignore("ignored on purpose")]
     public void Ignored()
     {

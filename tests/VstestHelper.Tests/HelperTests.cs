@@ -23,9 +23,9 @@ public class HelperTests
         var (events, error, exitCode) = Run(new { command = "discover", runnerPath = Runner, assemblies = new[] { Sample } }, trace: true);
 
         var tests = events.Where(e => Type(e) == "test").Select(e => e["test"]!).ToList();
-        Assert.Equal(["Fails", "Ignored", "Passes", "Waits"], tests.Select(t => (string)t["displayName"]!).Order());
+        Assert.Equal(["Fails", "Ignored", "Passes", "Rows", "Rows", "Waits"], tests.Select(t => (string)t["displayName"]!).Order());
         Assert.All(tests, t => Assert.Equal(Sample, (string)t["source"]!));
-        Assert.Equal(4, (int)events[^1]["total"]!);
+        Assert.Equal(6, (int)events[^1]["total"]!);
         Assert.Equal("complete", Type(events[^1]));
         Assert.Contains("VstestHelper: discovery completed", error);
         Assert.Equal(0, exitCode);
@@ -42,12 +42,14 @@ public class HelperTests
 
         Assert.Equal("started", Type(events[0]));
         var results = Results(events);
-        Assert.Equal(["Fails", "Ignored", "Passes"], results.Keys.Order());
-        Assert.Equal("passed", (string)results["Passes"]["state"]!);
-        Assert.Equal("failed", (string)results["Fails"]["state"]!);
-        Assert.Equal("expected failure", (string)results["Fails"]["errorMessage"]!);
-        Assert.Equal("skipped", (string)results["Ignored"]["state"]!);
-        Assert.Equal(3, (int)events[^1]["total"]!);
+        Assert.Equal(["Fails", "Ignored", "Passes", "Rows"], results.Select(r => r.Key).Order());
+        Assert.Equal("passed", (string)results["Passes"].Single()["state"]!);
+        Assert.Equal("failed", (string)results["Fails"].Single()["state"]!);
+        Assert.Equal("expected failure", (string)results["Fails"].Single()["errorMessage"]!);
+        Assert.Equal("skipped", (string)results["Ignored"].Single()["state"]!);
+        // The two rows share one id: the failing row is written as well as the passing one.
+        Assert.Equal(["failed", "passed"], results["Rows"].Select(r => (string)r["state"]!).Order());
+        Assert.Equal(4, (int)events[^1]["total"]!);
         Assert.Equal(0, exitCode);
     }
 
@@ -62,7 +64,7 @@ public class HelperTests
 
         Assert.Equal(
             discovered.Select(t => (string)t["id"]!).Order(),
-            Results(events).Values.Select(r => (string)r["test"]!["id"]!).Order());
+            Results(events).SelectMany(r => r).Select(r => (string)r["test"]!["id"]!).Order());
         Assert.Equal(0, exitCode);
     }
 
@@ -114,8 +116,8 @@ public class HelperTests
 
     private static string? Type(JsonNode node) => (string?)node["type"];
 
-    private static Dictionary<string, JsonNode> Results(List<JsonNode> events) =>
-        events.Where(e => Type(e) == "result").ToDictionary(e => (string)e["test"]!["displayName"]!);
+    private static ILookup<string, JsonNode> Results(List<JsonNode> events) =>
+        events.Where(e => Type(e) == "result").ToLookup(e => (string)e["test"]!["displayName"]!);
 
     /// <summary>Starts the helper and writes the request as one line, or nothing for a null request.</summary>
     private static Process Start(object? request, bool trace = false)
