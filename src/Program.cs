@@ -161,7 +161,7 @@ internal static class Program
         }
     }
 
-    private static TestCaseData ToTestCase(TestCase testCase) =>
+    private static TestCaseData ToTestCaseData(TestCase testCase) =>
         new(
             testCase.Id,
             testCase.FullyQualifiedName,
@@ -224,7 +224,7 @@ internal static class Program
 
             foreach (var testCase in discoveredTestCases)
             {
-                _writer.Write(new TestCaseEvent("test", ToTestCase(testCase)));
+                _writer.Write(new TestCaseEvent("test", ToTestCaseData(testCase)));
             }
         }
 
@@ -331,7 +331,7 @@ internal static class Program
 
                 _writer.Write(new TestResultEvent(
                     "result",
-                    ToTestCase(result.TestCase),
+                    ToTestCaseData(result.TestCase),
                     NormalizeOutcome(result.Outcome),
                     result.Duration.TotalMilliseconds,
                     result.ErrorMessage,
