@@ -257,13 +257,13 @@ internal static class Program
     {
         private readonly NdjsonWriter _writer;
         private readonly TaskCompletionSource _completion;
-        private readonly HashSet<Guid> _reportedResults;
+        private readonly HashSet<Guid> _reportedTestCaseIds;
 
         public RunHandler(NdjsonWriter writer)
         {
             _writer = writer;
             _completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            _reportedResults = new HashSet<Guid>();
+            _reportedTestCaseIds = new HashSet<Guid>();
         }
 
         public Task Completion => _completion.Task;
@@ -291,7 +291,7 @@ internal static class Program
             // outside the chunks.
             _writer.Write(new CompleteEvent(
                 "complete",
-                _reportedResults.Count,
+                _reportedTestCaseIds.Count,
                 testRunCompleteArgs.IsAborted,
                 testRunCompleteArgs.IsCanceled));
             _completion.TrySetResult();
@@ -327,7 +327,7 @@ internal static class Program
                 // Every result is written, so a case that reports several results (for example
                 // data-driven rows sharing one id) appears once per result; the set only counts
                 // the distinct ids for the total.
-                _reportedResults.Add(result.TestCase.Id);
+                _reportedTestCaseIds.Add(result.TestCase.Id);
 
                 _writer.Write(new TestResultEvent(
                     "result",
